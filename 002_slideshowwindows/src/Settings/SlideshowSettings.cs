@@ -1,0 +1,19 @@
+using System;
+
+namespace slideshow.windows.Settings
+{
+    /// <summary>
+    /// Persisted shape of settings.json; the defaults apply when a property is missing from the
+    /// file.
+    /// </summary>
+    public class SlideshowSettings
+    {
+        public string CustomerGuid { get; set; } = string.Empty;
+        public double ZoomFactor { get; set; } = 1;
+        /// <summary>
+        /// Defaults to DateTimeOffset.MinValue until the first successful slideshow download.
+        /// </summary>
+        public DateTimeOffset LastCheck { get; set; }
+       
+    }
+}
