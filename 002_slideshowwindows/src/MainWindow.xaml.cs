@@ -65,7 +65,7 @@ public partial class MainWindow
 
         SettingsManager.InitializeSettings();
 
-        var httpClient = new HttpClient { BaseAddress = new Uri(Constants.BaseUrl) };
+        var httpClient = new HttpClient { BaseAddress = new Uri(SettingsManager.GetBaseUrl()) };
         _slideshowClient = new SlideshowClient(httpClient, _logger);
 
         // Every 30 seconds the playlist is checked for a newer version and the ticker texts,

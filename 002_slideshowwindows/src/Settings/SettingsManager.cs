@@ -57,6 +57,11 @@ namespace slideshow.windows.Settings
             return GetSettings().ZoomFactor;
         }
 
+        public static string GetBaseUrl()
+        {
+            return GetSettings().BaseUrl;
+        }
+
         public static void SetLastCheck(DateTimeOffset lastCheck)
         {
             var settings = GetSettings(); ;

@@ -1,4 +1,5 @@
 using System;
+using slideshow.dto;
 
 namespace slideshow.windows.Settings
 {
@@ -10,6 +11,7 @@ namespace slideshow.windows.Settings
     {
         public string CustomerGuid { get; set; } = string.Empty;
         public double ZoomFactor { get; set; } = 1;
+        public string BaseUrl { get; set; } = Constants.BaseUrl;
         /// <summary>
         /// Defaults to DateTimeOffset.MinValue until the first successful slideshow download.
         /// </summary>
