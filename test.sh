@@ -8,6 +8,7 @@ STUB_URL=${SLIDESHOW_STUB_URL:-http://127.0.0.1:5080}
 work=$(mktemp -d)
 # settings.json lives under ApplicationData, which is XDG_CONFIG_HOME here: keep it out of the user's folders.
 export XDG_CONFIG_HOME="$work/config" SLIDESHOW_STUB_URL="$STUB_URL"
+mkdir "$XDG_CONFIG_HOME"
 
 [ -x stubs/azurite/node_modules/.bin/azurite-blob ] || npm ci --prefix stubs/azurite
 dotnet build slideshow.sln

@@ -44,9 +44,11 @@ namespace slideshow.tests
         }
 
         [Fact]
-        public async Task GetCurrentSlideshowAsync_LoadsActiveShowWithSlidesInOrder_AndDownloadsMedia()
+        public async Task GetCurrentSlideshowAsync_LoadsActiveShow_DownloadsMediaOnce_AndCachesIt()
         {
+            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "slideshow.json"));
             var client = CreateClient();
+            var lastCheck = SettingsManager.GetLastCheck();
 
             var slideshow = await client.GetCurrentSlideshowAsync();
 
@@ -58,6 +60,77 @@ namespace slideshow.tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(MediaDirectory, file)),
                     File.ReadAllBytes(Path.Combine(SettingsManager.DownloadDirectory, file)));
             }
+            Assert.Equal(slideshow, client.GetSlideshowFromCache());
+            Assert.True(SettingsManager.GetLastCheck() > lastCheck);
+
+            // A current local copy is not downloaded again.
+            var image = Path.Combine(SettingsManager.DownloadDirectory, "Slide-1.png");
+            var written = File.GetLastWriteTimeUtc(image);
+            await client.GetCurrentSlideshowAsync();
+            Assert.Equal(written, File.GetLastWriteTimeUtc(image));
+        }
+
+        [Fact]
+        public async Task DownloadMediaFilesForSlideshowAsync_ReportsMissingBlob_AndWritesNoFile()
+        {
+            var client = CreateClient();
+            var missing = new Slide { Id = 999, SlideshowId = 1, Type = SlideTypes.Image, FileType = ".png", Repeats = 1 };
+
+            var error = await client.DownloadMediaFilesForSlideshowAsync(new Slideshow { Id = 1, Slides = new List<Slide> { missing } });
+
+            Assert.True(error);
+            Assert.False(File.Exists(Path.Combine(SettingsManager.DownloadDirectory, "Slide-999.png")));
+        }
+
+        [Fact]
+        public async Task GetCurrentSlideshowAsync_FallsBackToCachedShow_WhenServiceYieldsNone()
+        {
+            var cached = await CreateClient().GetCurrentSlideshowAsync();
+
+            var slideshow = await CreateClient(Guid.NewGuid().ToString()).GetCurrentSlideshowAsync();
+
+            Assert.NotNull(cached);
+            Assert.Equal(cached, slideshow);
+        }
+
+        [Fact]
+        public async Task CheckForNewShowAsync_IsTrueForAnotherId_AndFalseForTheShowJustLoaded()
+        {
+            Assert.True(await CreateClient().CheckForNewShowAsync(2));
+
+            var client = CreateClient();
+            var slideshow = await client.GetCurrentSlideshowAsync();
+            Assert.False(await client.CheckForNewShowAsync(slideshow!.Id));
+        }
+
+        [Fact]
+        public async Task Tickers_GetBustimesAndBuildMarqueeTexts()
+        {
+            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "bustimes.json"));
+            var client = CreateClient();
+
+            var bustimes = await client.GetCurrentBustimesAsync();
+
+            Assert.NotNull(bustimes);
+            Assert.Equal(new[] { 3, 5, 2, 4, 1, 6 }, bustimes.Select(b => b.Id));
+            Assert.Equal(bustimes, client.GetBustimesFromCache());
+
+            // Monday 08:00: 07:45 has left, 08:05 does not run on Mondays, 09:15 and 10:20 come later.
+            Assert.Equal("   Nächster Bus nach Bahnhof um 08:15 Uhr - Nächster Bus nach Zentrum um 08:20 Uhr",
+                client.GetCurrentBusString(bustimes, new DateTimeOffset(2026, 12, 14, 8, 0, 0, TimeSpan.Zero)));
+
+            var slideshow = new Slideshow { MarqueeTop = "Oben", ShowBusScheduleTop = true, MarqueeBottom = "Unten" };
+            var lastBus = new List<Bustime> { new Bustime { Departure = new TimeSpan(23, 59, 59), Destination = "Depot" } };
+            Assert.Equal(("Oben   Nächster Bus nach Depot um 23:59 Uhr", "Unten"), client.GetMarqueeTexts(slideshow, lastBus));
+        }
+
+        [Fact]
+        public async Task CheckCustomerGuidAsync_IsFalseForBlankAndRefusedEntries()
+        {
+            var client = CreateClient();
+
+            Assert.False(await client.CheckCustomerGuidAsync(" "));
+            Assert.False(await client.CheckCustomerGuidAsync(CustomerGuid));
         }
     }
 }

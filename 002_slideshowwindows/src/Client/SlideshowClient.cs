@@ -48,11 +48,10 @@ namespace slideshow.windows.Client
                 {
                     var localPath = GetLocalSlideFilepath(slide);
                     var blob = await GetBlockBlobReferenceAsync(GetBlobPathFromSlide(slide));
-                    // Properties are fetched before the null check, so a missing blob gives null
-                    // props.
+                    // A missing blob gives null props: an error, and no local file is written.
                     var props = await GetBlobPropertiesAsync(GetBlobPathFromSlide(slide));
 
-                    if (blob == null)
+                    if (props == null)
                     {
                         error = true;
                         continue;
