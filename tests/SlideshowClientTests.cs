@@ -46,8 +46,8 @@ namespace slideshow.tests
         [Fact]
         public async Task GetCurrentSlideshowAsync_LoadsActiveShow_DownloadsMediaOnce_AndCachesIt()
         {
-            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "slideshow.json"));
             var client = CreateClient();
+            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "slideshow.json"));
             var lastCheck = SettingsManager.GetLastCheck();
 
             var slideshow = await client.GetCurrentSlideshowAsync();
@@ -106,8 +106,8 @@ namespace slideshow.tests
         [Fact]
         public async Task Tickers_GetBustimesAndBuildMarqueeTexts()
         {
-            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "bustimes.json"));
             var client = CreateClient();
+            File.Delete(Path.Combine(SettingsManager.CacheDirectory, "bustimes.json"));
 
             var bustimes = await client.GetCurrentBustimesAsync();
 
