@@ -21,9 +21,6 @@ foreach (var file in Directory.GetFiles(Path.Combine(app.Environment.ContentRoot
     await container.GetBlockBlobReference(Path.GetFileName(file)).UploadFromFileAsync(file);
 }
 
-Slideshow? ActiveShow(string customerGuid) =>
-    data.Slideshows.FirstOrDefault(s => s.CustomerGuid == customerGuid && s.IsActive);
-
 app.MapGet("/Account/CheckCustomerGuid", (string? customerGuid) => Results.Unauthorized());
 
 app.MapGet("/api/SASToken", (string? customerGuid) =>
@@ -50,7 +47,7 @@ app.MapGet("/api/SASToken", (string? customerGuid) =>
 
 app.MapGet("/Slideshow/CurrentSlideshowId", (string? customerGuid, int id, DateTimeOffset lastCheck) =>
 {
-    var show = ActiveShow(customerGuid ?? string.Empty);
+    var show = data.Slideshows.FirstOrDefault(s => s.CustomerGuid == customerGuid && s.IsActive);
     return Results.Ok(show != null && (show.Id != id || show.UpdatedAt > lastCheck) ? show.Id : 0);
 });
 
