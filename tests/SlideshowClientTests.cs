@@ -20,12 +20,12 @@ namespace slideshow.tests
         /// Builds the client as MainWindow does, with settings.json pointing at the stub service and
         /// holding the customer guid, as after an accepted licence.
         /// </summary>
-        private static SlideshowClient CreateClient(string customerGuid = CustomerGuid)
+        private static SlideshowClient CreateClient(string customerGuid = CustomerGuid, string? baseUrl = null)
         {
             SettingsManager.InitializeSettings();
             File.WriteAllText(SettingsManager.SettingsFile, JsonSerializer.Serialize(new SlideshowSettings
             {
-                BaseUrl = Environment.GetEnvironmentVariable("SLIDESHOW_STUB_URL") ?? "http://127.0.0.1:5080"
+                BaseUrl = baseUrl ?? Environment.GetEnvironmentVariable("SLIDESHOW_STUB_URL") ?? "http://127.0.0.1:5080"
             }));
             SettingsManager.SetCustomerGuid(customerGuid);
 
@@ -91,12 +91,19 @@ namespace slideshow.tests
 
             Assert.NotNull(cached);
             Assert.Equal(cached, slideshow);
+
+            // A service that cannot be reached while the machine is online gives no error either.
+            var unreachable = CreateClient(baseUrl: "http://127.0.0.1:1");
+            Assert.Equal(cached, await unreachable.GetCurrentSlideshowAsync());
+            Assert.Null(await unreachable.GetCurrentBustimesAsync());
         }
 
         [Fact]
         public async Task CheckForNewShowAsync_IsTrueForAnotherId_AndFalseForTheShowJustLoaded()
         {
-            Assert.True(await CreateClient().CheckForNewShowAsync(2));
+            var changed = CreateClient();
+            Assert.True(await changed.CheckForNewShowAsync(2));
+            Assert.True(await changed.CheckForNewShowAsync(2));
 
             var client = CreateClient();
             var slideshow = await client.GetCurrentSlideshowAsync();

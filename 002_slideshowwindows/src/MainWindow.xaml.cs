@@ -145,7 +145,8 @@ public partial class MainWindow
             _marqueeTimer.Start();
 
             // Endless loop: the finally block resets i to -1 after the last slide, so i++ brings
-            // it back to 0.
+            // it back to 0, and waits briefly so that a pass in which every slide is skipped does
+            // not block the window.
             for (var i = 0; i < _slideshow?.Slides.Count; i++)
             {
                 try
@@ -220,6 +221,7 @@ public partial class MainWindow
                     if (i == _slideshow?.Slides.Count - 1)
                     {
                         i = -1;
+                        await Task.Delay(250);
                     }
                 }
             }

@@ -7,7 +7,7 @@ namespace slideshow.windows;
 
 public partial class MarqueeLabel
 {
-    private double _pos;
+    private double _pos = double.NaN;
     
     public MarqueeLabel()
     {
@@ -26,8 +26,8 @@ public partial class MarqueeLabel
         else
         {
             Visibility = Visibility.Visible;
-            // Zero marks a restart: the next move places the text at the right edge.
-            _pos = 0;
+            // NaN marks a restart: the next move places the text at the right edge.
+            _pos = double.NaN;
         }
             
         label.Text = text;
@@ -39,7 +39,7 @@ public partial class MarqueeLabel
             
         // The starting position is taken here, not in SetMarqueeText, since ActualWidth is only
         // known after layout.
-        if (_pos == 0)
+        if (double.IsNaN(_pos))
         {
             _pos = layout.ActualWidth;
             myTransform.X = _pos;

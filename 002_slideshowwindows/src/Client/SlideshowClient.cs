@@ -202,7 +202,17 @@ namespace slideshow.windows.Client
         {
             List<Bustime>? bustimes = null;
             var customerGuid = SettingsManager.GetCustomerGuid();
-            var response = await _httpClient.GetAsync($"/Bustime/CurrentBustimes?customerGuid={customerGuid}");
+            HttpResponseMessage response;
+            try
+            {
+                response = await _httpClient.GetAsync($"/Bustime/CurrentBustimes?customerGuid={customerGuid}");
+            }
+            catch (HttpRequestException exception)
+            {
+                // An unreachable service is a request error too.
+                _logger.Error($"Cannot get bustimes {exception.Message}");
+                return bustimes;
+            }
 
             if (response.IsSuccessStatusCode)
             {
@@ -366,26 +376,31 @@ namespace slideshow.windows.Client
                 return false;
             }
 
-            // The flag is cleared only on the false paths, so after a successful refresh later
-            // calls keep returning false.
+            // The flag is cleared on every way out, so a later call checks again.
             _isRefreshing = true;
-			var id = await GetCurrentSlideshowIdAsync(currentShowId, SettingsManager.GetLastCheck());
+            try
+            {
+				var id = await GetCurrentSlideshowIdAsync(currentShowId, SettingsManager.GetLastCheck());
 
-			// A positive id means the show changed; 0 means no change or a request error.
-			if (id > 0)
-			{
-				_logger.Information("Show was changed, new id: " + id.ToString());
+				// A positive id means the show changed; 0 means no change or a request error.
+				if (id > 0)
+				{
+					_logger.Information("Show was changed, new id: " + id.ToString());
 
-                var result = await GetCurrentSlideshowAsync();
+                    var result = await GetCurrentSlideshowAsync();
 
-                if (result != null)
-                {
-                    return true;
-                }
-			}
+                    if (result != null)
+                    {
+                        return true;
+                    }
+				}
 
-			_isRefreshing = false;
-			return false;
+				return false;
+            }
+            finally
+            {
+				_isRefreshing = false;
+            }
 		}
 
         public async Task<int> GetCurrentSlideshowIdAsync(int id, DateTimeOffset updatedAt)
@@ -394,7 +409,17 @@ namespace slideshow.windows.Client
             // Sent as UTC in ISO-8601 with a Z suffix.
             var lastCheck = updatedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
        
-            var response = await _httpClient.GetAsync($"/Slideshow/CurrentSlideshowId?customerGuid={customerGuid}&id={id}&lastCheck={lastCheck}");
+            HttpResponseMessage response;
+            try
+            {
+                response = await _httpClient.GetAsync($"/Slideshow/CurrentSlideshowId?customerGuid={customerGuid}&id={id}&lastCheck={lastCheck}");
+            }
+            catch (HttpRequestException exception)
+            {
+                // An unreachable service is a request error too.
+                _logger.Error($"Cannot get current show Id {exception.Message}");
+                return 0;
+            }
 
             if (response.IsSuccessStatusCode)
             {
