@@ -270,11 +270,11 @@ namespace slideshow.windows.Client
             var filter = bustimes.Where(p => p.GetDaysOfWeek().Contains(dateTimeOffset.DayOfWeek) && p.Departure > new TimeSpan(dateTimeOffset.Hour, dateTimeOffset.Minute, dateTimeOffset.Second));
             // Takes the first departure in list order, so the input must be sorted by departure
             // for this to be the next bus.
-            var grpup = filter.GroupBy(p => p.Destination, p => p.Departure).Select(g => new { Destination = g.Key, Departure = g.First() }).ToList();
+            var nextDepartures = filter.GroupBy(p => p.Destination, p => p.Departure).Select(g => new { Destination = g.Key, Departure = g.First() }).ToList();
             
             var marqueeText = string.Empty;
 
-            foreach (var bustime in grpup)
+            foreach (var bustime in nextDepartures)
             {
                 if (!string.IsNullOrEmpty(marqueeText))
                 {
@@ -525,34 +525,34 @@ namespace slideshow.windows.Client
         /// </summary>
         public (string,string) GetMarqueeTexts(Slideshow slideshow, List<Bustime>? bustimes)
         {
-            var marqueTop = string.Empty;
-            var marqueBottom = string.Empty;
+            var marqueeTop = string.Empty;
+            var marqueeBottom = string.Empty;
 
             if (slideshow != null)
             {
 
                 if (!string.IsNullOrWhiteSpace(slideshow.MarqueeTop))
                 {
-                    marqueTop = slideshow.MarqueeTop;
+                    marqueeTop = slideshow.MarqueeTop;
                 }
 
                 if (slideshow.ShowBusScheduleTop && bustimes != null)
                 {
-                    marqueTop += GetCurrentBusString(bustimes);
+                    marqueeTop += GetCurrentBusString(bustimes);
                 }
 
                 if (!string.IsNullOrWhiteSpace(slideshow.MarqueeBottom))
                 {
-                    marqueBottom = slideshow.MarqueeBottom;
+                    marqueeBottom = slideshow.MarqueeBottom;
                 }
 
                 if (slideshow.ShowBusScheduleBottom && bustimes != null)
                 {
-                    marqueBottom += GetCurrentBusString(bustimes);
+                    marqueeBottom += GetCurrentBusString(bustimes);
                 }
             }
 
-            return (marqueTop, marqueBottom);
+            return (marqueeTop, marqueeBottom);
         }
 
     }
