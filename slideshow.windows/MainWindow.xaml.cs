@@ -334,9 +334,7 @@ public partial class MainWindow
     private TimeSpan GetSlideDuration(Slide slide)
     {
         // Slides without a duration show for 5 seconds.
-        return slide.Duration is {} duration
-            ? slide.Duration.Value
-            : TimeSpan.FromSeconds(5);
+        return slide.Duration ?? TimeSpan.FromSeconds(5);
     }
 
     private string GetPathToSlide(Slide slide)

@@ -47,7 +47,6 @@ namespace slideshow.windows.Client
                 if (slide.Type == SlideTypes.Image || slide.Type == SlideTypes.Video || slide.Type == SlideTypes.PDF)
                 {
                     var localPath = GetLocalSlideFilepath(slide);
-                    var blob = await GetBlockBlobReferenceAsync(GetBlobPathFromSlide(slide));
                     // A missing blob gives null props: an error, and no local file is written.
                     var props = await GetBlobPropertiesAsync(GetBlobPathFromSlide(slide));
 
@@ -151,9 +150,7 @@ namespace slideshow.windows.Client
             // FileType is appended as is, so it must already include its leading dot, e.g. Id 7
             // with ".mp4" gives "Slide-7.mp4".
             var file = $"Slide-{slide.Id}{slide.FileType}";
-            string localPath = Path.Combine(SettingsManager.DownloadDirectory, file);
-
-            return localPath;
+            return Path.Combine(SettingsManager.DownloadDirectory, file);
         }
 
         public string GetBlobPathFromSlide(Slide slide)
@@ -287,7 +284,7 @@ namespace slideshow.windows.Client
                     marqueeText += "   ";
                 }
 
-                marqueeText += $"Nächster Bus nach {bustime.Destination} um {((TimeSpan)bustime.Departure).ToString("hh\\:mm")} Uhr";
+                marqueeText += $"Nächster Bus nach {bustime.Destination} um {bustime.Departure.ToString("hh\\:mm")} Uhr";
             }
 
             return marqueeText;

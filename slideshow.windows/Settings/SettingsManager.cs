@@ -64,7 +64,7 @@ namespace slideshow.windows.Settings
 
         public static void SetLastCheck(DateTimeOffset lastCheck)
         {
-            var settings = GetSettings(); ;
+            var settings = GetSettings();
             settings.LastCheck = lastCheck;
     
             WriteSettings(settings);
